@@ -181,7 +181,10 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
             string action = "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Cancel/SAML";
 
             req = this.SetupRequest(appliesTo, entropy);
-            req = new RequestSecurityToken(token);
+            XmlDocument envelope = new XmlDocument();
+            XmlElement cancelTarget = envelope.CreateElement("wst", "CancelTarget", "http://schemas.xmlsoap.org/ws/2005/02/trust");
+            cancelTarget.AppendChild(new SecurityTokenReference(token).GetXml(envelope));
+            req.AnyElements.Add(cancelTarget);
             req.RequestTypeUri = "http://schemas.xmlsoap.org/ws/2005/02/trust/Cancel";
 
             if (_useIssueTokenAction)
@@ -368,7 +371,10 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
             string action = "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Cancel/SAML";
 
             req = this.SetupRequest(appliesTo, entropy);
-            req = new RequestSecurityToken(token);
+            XmlDocument envelope = new XmlDocument();
+            XmlElement cancelTarget = envelope.CreateElement("wst", "CancelTarget", "http://schemas.xmlsoap.org/ws/2005/02/trust");
+            cancelTarget.AppendChild(new SecurityTokenReference(token).GetXml(envelope));
+            req.AnyElements.Add(cancelTarget);
             req.RequestTypeUri = "http://schemas.xmlsoap.org/ws/2005/02/trust/Cancel";
 
             if (_useIssueTokenAction)

@@ -89,7 +89,10 @@ public sealed class ClientTests : IDisposable
         Assert.False(client.EndValidateToken(client.BeginValidateToken(null, null)));
         Assert.Throws<SoapException>(() => client.RenewToken());
 
-        Assert.True(client.EndCancelToken(client.BeginCancelToken(null, null, client.IssueToken(), null, null)));
+        Entropy entropy = new Entropy(16);
+        IAsyncResult pending = client.BeginCancelToken(null, entropy, client.IssueToken(), null, null);
+        Assert.Same(entropy, ((SecurityTokenServiceClient.SecurityTokenServiceAsyncResult)pending).Request.Entropy);
+        Assert.True(client.EndCancelToken(pending));
     }
 
     [Fact]

@@ -105,17 +105,11 @@ public class RequestSecurityToken
 {
     private readonly string tokenType;
     private readonly AppliesTo appliesTo;
-    private readonly SecurityToken cancelTarget;
 
     public RequestSecurityToken(string tokenType, AppliesTo appliesTo)
     {
         this.tokenType = tokenType;
         this.appliesTo = appliesTo;
-    }
-
-    public RequestSecurityToken(SecurityToken cancelTarget)
-    {
-        this.cancelTarget = cancelTarget;
     }
 
     public string RequestTypeUri { get; set; }
@@ -151,11 +145,6 @@ public class RequestSecurityToken
         if (Entropy != null)
         {
             Xmlns.Add(Xmlns.Add(rst, "wst:Entropy", Xmlns.Wst), "wst:BinarySecret", Xmlns.Wst, Convert.ToBase64String(Entropy.KeyBytes));
-        }
-
-        if (cancelTarget != null)
-        {
-            Xmlns.Add(rst, "wst:CancelTarget", Xmlns.Wst).AppendChild(new SecurityTokenReference(cancelTarget).GetXml(document));
         }
 
         foreach (XmlElement element in AnyElements)
