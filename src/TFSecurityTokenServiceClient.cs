@@ -80,7 +80,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual IAsyncResult BeginRenewToken(AppliesTo appliesTo, Entropy entropy, AsyncCallback callback, object state)
         {
-            return BeginRenewToken(appliesTo, entropy, (TFSamlToken)base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>(), callback, state);
+            return BeginRenewToken(appliesTo, entropy, base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>(), callback, state);
         }
 
         public virtual IAsyncResult BeginRenewToken(AppliesTo appliesTo, Entropy entropy, SecurityToken token, AsyncCallback callback, object state)
@@ -172,7 +172,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual IAsyncResult BeginCancelToken(AppliesTo appliesTo, Entropy entropy, AsyncCallback callback, object state)
         {
-            return BeginCancelToken(appliesTo, entropy, (TFSamlToken)base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>(), callback, state);
+            return BeginCancelToken(appliesTo, entropy, base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>(), callback, state);
         }
 
         public virtual IAsyncResult BeginCancelToken(AppliesTo appliesTo, Entropy entropy, SecurityToken token, AsyncCallback callback, object state)
@@ -275,7 +275,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual TFSamlToken RenewToken(AppliesTo appliesTo, Entropy entropy)
         {
-            return this.RenewToken(appliesTo, entropy, (TFSamlToken)base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>());
+            return this.RenewToken(appliesTo, entropy, base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>());
         }
 
         [SoapMethod("http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Renew/SAML", ResponseAction = "http://schemas.xmlsoap.org/ws/2005/02/trust/RSTR/Issue/SAML")]
@@ -361,7 +361,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual bool CancelToken(AppliesTo appliesTo, Entropy entropy)
         {
-            return this.CancelToken(appliesTo, entropy, (TFSamlToken)base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>());
+            return this.CancelToken(appliesTo, entropy, base.RequestSoapContext.Credentials.UltimateReceiver.GetClientToken<TFSamlToken>());
         }
 
         [SoapMethod("http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Cancel/SAML", ResponseAction = "http://schemas.xmlsoap.org/ws/2005/02/trust/RSTR/Issue/SAML")]
