@@ -63,9 +63,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual TFSamlToken EndIssueToken(IAsyncResult result)
         {
-            SecurityToken token = this.EndRequestToken(result);
-
-            return token as TFSamlToken;
+            return this.EndRequestToken(result) as TFSamlToken;
         }
 
         public virtual IAsyncResult BeginRenewToken(AsyncCallback callback, object state)
@@ -106,9 +104,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual TFSamlToken EndRenewToken(IAsyncResult result)
         {
-            SecurityToken token = this.EndRequestToken(result);
-
-            return token as TFSamlToken;
+            return this.EndRequestToken(result) as TFSamlToken;
         }
 
         public virtual IAsyncResult BeginValidateToken(AsyncCallback callback, object state)
@@ -197,9 +193,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual bool EndCancelToken(IAsyncResult result)
         {
-            RequestSecurityTokenResponse reqResponse = EndRequest(result);
-
-            return reqResponse.RequestedTokenCancelled;
+            return EndRequest(result).RequestedTokenCancelled;
         }
         #endregion
 
@@ -258,9 +252,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
                 action = "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Issue";
             }
 
-            RequestSecurityTokenResponse rstr = this.RequestSecurityToken(req, action);
-
-            return RetrieveSecurityToken(req, rstr);
+            return RetrieveSecurityToken(req, this.RequestSecurityToken(req, action));
         }
 
         public virtual TFSamlToken RenewToken()
@@ -291,17 +283,13 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
                 action = "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Renew";
             }
 
-            SecurityTokenReference strRef = new SecurityTokenReference(token);
             XmlDocument envelope = new XmlDocument();
             XmlElement renewTarget = envelope.CreateElement("wst", "RenewTarget", "http://schemas.xmlsoap.org/ws/2005/02/trust");
-            renewTarget.AppendChild(strRef.GetXml(envelope));
+            renewTarget.AppendChild(new SecurityTokenReference(token).GetXml(envelope));
 
             req.AnyElements.Add(renewTarget);
 
-            RequestSecurityTokenResponse rstr = this.RequestSecurityToken(req, action);
-
-            SecurityToken returnToken = RetrieveSecurityToken(req, rstr);
-            return returnToken as TFSamlToken;
+            return RetrieveSecurityToken(req, this.RequestSecurityToken(req, action)) as TFSamlToken;
         }
 
         public virtual bool ValidateToken()
@@ -382,9 +370,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
                 action = "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Cancel";
             }
 
-            RequestSecurityTokenResponse response = this.RequestSecurityToken(req, action);
-
-            return response.RequestedTokenCancelled;
+            return this.RequestSecurityToken(req, action).RequestedTokenCancelled;
         }
 
         #endregion
@@ -405,9 +391,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
                 throw new ArgumentException(Resources.RequestSecurityTokenRetrieveError, "asyncResult");
             }
 
-            RequestSecurityTokenResponse response = base.EndRequestSecurityToken(result);
-
-            return response;
+            return base.EndRequestSecurityToken(result);
         }
 
         protected SecurityToken EndRequestToken(IAsyncResult result)
@@ -425,9 +409,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
                 throw new ArgumentException(Resources.RequestSecurityTokenRetrieveError, "asyncResult");
             }
 
-            RequestSecurityTokenResponse response = base.EndRequestSecurityToken(result);
-
-            return this.RetrieveSecurityToken(request, response);
+            return this.RetrieveSecurityToken(request, base.EndRequestSecurityToken(result));
         }
 
         /// <summary>
@@ -446,7 +428,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
             if (requestedToken is TFSamlToken)
             {
-                providedSaml = response.RequestedSecurityToken.SecurityToken as TFSamlToken;
+                providedSaml = requestedToken as TFSamlToken;
 
                 if (providedSaml == null)
                 {
