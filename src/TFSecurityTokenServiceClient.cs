@@ -217,7 +217,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual TFSecurityToken IssueTFSecurityToken(AppliesTo appliesTo, Entropy entropy)
         {
-            SecurityToken token = this.IssueToken(appliesTo, entropy, "http://security.schemas.tfn.minerex.com/TfSecurityToken/2007-01-25/#TFSecurityToken");
+            SecurityToken token = this.IssueToken(appliesTo, entropy, TFSecurityToken.TokenTypeUri);
             return token as TFSecurityToken;
         }
 
@@ -234,7 +234,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual TFSamlToken IssueToken(AppliesTo appliesTo, Entropy entropy)
         {
-            SecurityToken token = this.IssueToken(appliesTo, entropy, "http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1");
+            SecurityToken token = this.IssueToken(appliesTo, entropy, TFSamlToken.TokenTypeUri);
             return token as TFSamlToken;
         }
 
@@ -440,7 +440,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
             if (request.Entropy != null && response.Entropy != null)
             {
-                SymmetricKeyAlgorithm key = SecurityTokenManager.CreateTokenKeyAlgorithm("http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1", typeof(SymmetricKeyAlgorithm)) as SymmetricKeyAlgorithm;
+                SymmetricKeyAlgorithm key = SecurityTokenManager.CreateTokenKeyAlgorithm(TFSamlToken.TokenTypeUri, typeof(SymmetricKeyAlgorithm)) as SymmetricKeyAlgorithm;
                 if (response.RequestedProofToken != null && response.RequestedProofToken.ComputedKeyAlgorithm != "http://schemas.xmlsoap.org/ws/2005/02/trust/CK/PSHA1")
                 {
                     throw new TrustFault("The specified request failed", TrustFault.RequestFailedCode, new Exception(Resources.ProfKeyUnsupportedAlgorithm));
@@ -457,7 +457,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
             else if (response.RequestedProofToken == null && request.Entropy != null)
             {
                 // use the request entropy bytes as the key
-                SymmetricKeyAlgorithm key = SecurityTokenManager.CreateTokenKeyAlgorithm("http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1", typeof(SymmetricKeyAlgorithm)) as SymmetricKeyAlgorithm;
+                SymmetricKeyAlgorithm key = SecurityTokenManager.CreateTokenKeyAlgorithm(TFSamlToken.TokenTypeUri, typeof(SymmetricKeyAlgorithm)) as SymmetricKeyAlgorithm;
                 key.KeyBytes = request.Entropy.KeyBytes;
 
                 if (requestedToken is TFSamlToken)
@@ -489,7 +489,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         protected virtual RequestSecurityToken SetupRequest(AppliesTo appliesTo, Entropy entropy)
         {
-            return SetupRequest(appliesTo, entropy, "http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1");
+            return SetupRequest(appliesTo, entropy, TFSamlToken.TokenTypeUri);
         }
 
         protected virtual RequestSecurityToken SetupRequest(AppliesTo appliesTo, Entropy entropy, string tokenType)
