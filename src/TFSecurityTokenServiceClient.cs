@@ -217,8 +217,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual TFSecurityToken IssueTFSecurityToken(AppliesTo appliesTo, Entropy entropy)
         {
-            SecurityToken token = this.IssueToken(appliesTo, entropy, TFSecurityToken.TokenTypeUri);
-            return token as TFSecurityToken;
+            return this.IssueToken(appliesTo, entropy, TFSecurityToken.TokenTypeUri) as TFSecurityToken;
         }
 
 
@@ -234,8 +233,7 @@ namespace Minerex.Financial.Security.WebServices.Security.Token.ServiceClient
 
         public virtual TFSamlToken IssueToken(AppliesTo appliesTo, Entropy entropy)
         {
-            SecurityToken token = this.IssueToken(appliesTo, entropy, TFSamlToken.TokenTypeUri);
-            return token as TFSamlToken;
+            return this.IssueToken(appliesTo, entropy, TFSamlToken.TokenTypeUri) as TFSamlToken;
         }
 
         [SoapMethod("http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Issue/SAML", ResponseAction = "http://schemas.xmlsoap.org/ws/2005/02/trust/RSTR/Issue/SAML")]
